@@ -37,7 +37,7 @@ public sealed class SdCardListHandler : IOpHandler
         var resp = await session.SendRequestAsync(
             msgType:  MsgSdListReq,
             payload:  ReadOnlyMemory<byte>.Empty,
-            timeout:  TimeSpan.FromSeconds(10),
+            responseTimeout: TimeSpan.FromSeconds(10),
             ct:       CancellationToken.None);
 
         if (resp.MsgType != MsgSdListResp)

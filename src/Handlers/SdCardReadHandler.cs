@@ -62,7 +62,7 @@ public sealed class SdCardReadHandler : IOpHandler
             var resp = await session.SendRequestAsync(
                 msgType: MsgSdReadReq,
                 payload: req,
-                timeout: TimeSpan.FromSeconds(10),
+                responseTimeout: TimeSpan.FromSeconds(10),
                 ct:      CancellationToken.None);
 
             if (resp.MsgType != MsgSdReadResp)

@@ -3,8 +3,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using SolraNo.NativeHost.Identity;
-using SolraNo.NativeHost.Ipc;
-using SolraNo.NativeHost.Protocol;
 using SolraNo.NativeHost.Session;
 using SolraNo.NativeHost.Stick;
 using SolraNo.NativeHost.Util;

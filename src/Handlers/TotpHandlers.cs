@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using SolraNo.NativeHost.Identity;
-using SolraNo.NativeHost.Protocol;
 using SolraNo.NativeHost.Stick;
 using SolraNo.NativeHost.Util;
 
@@ -65,7 +64,7 @@ public sealed class TotpAddHandler : IOpHandler
         else
         {
             seedIsPlain = 0x00;
-            seedField = Encoding.UTF8.GetBytes(args.GetProperty("seed").GetString() ?? "");
+            seedField = Encoding.UTF8.GetBytes(args.GetProperty("secret").GetString() ?? "");
         }
 
         string domain = args.TryGetProperty("domain", out var dom) ? (dom.GetString() ?? "") : "";

@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using SolraNo.NativeHost.Identity;
-using SolraNo.NativeHost.Protocol;
 using SolraNo.NativeHost.Session;
 using SolraNo.NativeHost.Stick;
 using SolraNo.NativeHost.Util;

@@ -1,5 +1,4 @@
 using SolraNo.NativeHost.Identity;
-using SolraNo.NativeHost.Protocol;
 using SolraNo.NativeHost.Stick;
 using SolraNo.NativeHost.Util;
 

@@ -1,6 +1,4 @@
 using SolraNo.NativeHost.Identity;
-using SolraNo.NativeHost.Ipc;
-using SolraNo.NativeHost.Protocol;
 using SolraNo.NativeHost.Stick;
 using SolraNo.NativeHost.Util;
 
