@@ -5,12 +5,12 @@
 // in this layout.
 namespace Microsoft.Win32;
 
-public static class Registry
+internal static class Registry
 {
     public static readonly RegistryKey LocalMachine = new("HKLM");
 }
 
-public sealed class RegistryKey : IDisposable
+internal sealed class RegistryKey : IDisposable
 {
     private readonly string _dir;
 

@@ -39,4 +39,18 @@ public class LinkTests
         message[0] ^= 1;
         Assert.False(P256.VerifySignature([.. q.X!, .. q.Y!], message, signature));
     }
+
+    [Fact]
+    public async Task A_silent_stick_times_out_to_null_and_the_link_still_reads_the_next_frame()
+    {
+        await Stick.StartNewAsync();
+        await using var transport = new SerialTransport(Stick.Port);
+        await transport.SendFrameAsync(RawFrame.Build(0x01, [])); // PING: never answered
+        Assert.Null(await transport.ReceiveFrameAsync(TimeSpan.FromMilliseconds(300)));
+
+        await transport.SendFrameAsync(RawFrame.Build(0xFD, []));
+        var (msgType, payload) = RawFrame.Parse((await transport.ReceiveFrameAsync(TimeSpan.FromSeconds(5)))!);
+        Assert.Equal(0xFE, msgType);
+        Assert.Equal(14, payload.Length);
+    }
 }
