@@ -47,7 +47,8 @@ public sealed class CsvImportPrepareHandler : IOpHandler
 
         var result = CsvParser.Parse(raw, requestedFormat);
 
-        var truncated = result.TotalDataRows > 0 && result.Entries.Count >= maxEntries;
+        var truncated = result.TotalDataRows > 0 && result.Entries.Count > maxEntries;
+        if (truncated) result.Entries.RemoveRange(maxEntries, result.Entries.Count - maxEntries);
 
         var previewList = result.Entries.ConvertAll(e => new
         {

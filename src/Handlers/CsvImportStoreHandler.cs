@@ -25,7 +25,7 @@ public sealed class CsvImportStoreHandler : IOpHandler
 
     private const int ConfirmTimeoutSec = 35;
 
-    private sealed record EntryRecord(string Domain, string Username, string Password);
+    private sealed record EntryRecord(string Domain, string Username, string Password, string? Invalid);
 
     public async Task<object> HandleAsync(JsonElement? args)
     {
@@ -76,7 +76,7 @@ public sealed class CsvImportStoreHandler : IOpHandler
                 continue;
             }
 
-            var resultStr = await StoreOneEntry(session, entry);
+            var resultStr = entry.Invalid ?? await StoreOneEntry(session, entry);
             if (resultStr == "VAULT_LOCKED")
                 throw new InvalidOperationException("Vault locked — enter PIN first");
 
@@ -173,12 +173,13 @@ public sealed class CsvImportStoreHandler : IOpHandler
             string username = item.TryGetProperty("username", out var up) ? (up.GetString() ?? "") : "";
             string password = item.TryGetProperty("password", out var pp) ? (pp.GetString() ?? "") : "";
 
+            string? invalid = null;
             if (string.IsNullOrEmpty(domain) || string.IsNullOrEmpty(password))
-                continue;
-            if (password.Length > 256)
-                continue;
+                invalid = "INVALID";
+            else if (password.Length > 256)
+                invalid = "TOO_LONG";
 
-            list.Add(new EntryRecord(domain, username, password));
+            list.Add(new EntryRecord(domain, username, password, invalid));
         }
         return list;
     }

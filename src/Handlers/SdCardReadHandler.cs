@@ -90,6 +90,8 @@ public sealed class SdCardReadHandler : IOpHandler
             offset += chunkLen;
             if (offset >= fileSize) break;
         }
+        if (offset < fileSize)
+            throw new InvalidOperationException($"SD read stopped at {offset} of {fileSize} bytes");
 
         var raw = allData.ToArray();
         Logger.Log($"sd_read_file: '{filename}' → {raw.Length} bytes (declared size={fileSize})");
