@@ -51,7 +51,7 @@ public static partial class SolraNoPortDetector
     public static string? DetectProtocolPort(List<PortRec>? recs = null)
     {
         recs ??= EnumeratePorts();
-        return recs.FirstOrDefault(p => p.HwMatch && p.Mi == 2)?.Name
+        return recs.FirstOrDefault(p => p.HwMatch && p.Mi == ProtocolMi)?.Name
             ?? recs.FirstOrDefault(p => p.IsSolraNo && p.Desc.IndexOf("Protocol", StringComparison.OrdinalIgnoreCase) >= 0)?.Name
             ?? recs.FirstOrDefault(p => p.HwMatch && p.Mi != 0)?.Name
             ?? recs.FirstOrDefault(p => p.IsSolraNo)?.Name;
