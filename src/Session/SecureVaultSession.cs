@@ -128,13 +128,13 @@ public sealed class SecureVaultSession : IAsyncDisposable
     {
         var seq = _seqOut++;
 
-        byte[] out_ = new byte[HeaderLen + payload.Length + TagLen];
-        var span = out_.AsSpan();
-        Magic.CopyTo(out_, 0);
-        out_[4] = ProtoVersion;
-        out_[5] = DirExtToStick;
-        out_[6] = msgType;
-        out_[7] = 0x00;
+        byte[] frame = new byte[HeaderLen + payload.Length + TagLen];
+        var span = frame.AsSpan();
+        Magic.CopyTo(frame, 0);
+        frame[4] = ProtoVersion;
+        frame[5] = DirExtToStick;
+        frame[6] = msgType;
+        frame[7] = 0x00;
 
         BinaryPrimitives.WriteUInt64BigEndian(span.Slice(12, 8), seq);
         BinaryPrimitives.WriteUInt16BigEndian(span.Slice(20, 2), (ushort)payload.Length);
@@ -146,7 +146,7 @@ public sealed class SecureVaultSession : IAsyncDisposable
         var tag = span.Slice(HeaderLen + payload.Length, TagLen);
 
         GetAes().Encrypt(nonce, payload, ct, tag, aad);
-        return out_;
+        return frame;
     }
 
     private EncryptedResponse DecryptFrame(byte[] frame)
@@ -180,9 +180,9 @@ public sealed class SecureVaultSession : IAsyncDisposable
         // payload byte is the status code.
         if (msgType == MsgError && payloadLen >= 1)
         {
-            var nonCombo = span.Slice(HeaderLen + (int)payloadLen, TagLen);
+            var errorTag = span.Slice(HeaderLen + payloadLen, TagLen);
             bool allZero = true;
-            foreach (var b in nonCombo) { if (b != 0) { allZero = false; break; } }
+            foreach (var b in errorTag) { if (b != 0) { allZero = false; break; } }
             if (allZero)
             {
                 var status = frame[HeaderLen];
@@ -204,10 +204,10 @@ public sealed class SecureVaultSession : IAsyncDisposable
 
         var nonce = hdr.Slice(24, NonceLen);
         var aad = span.Slice(0, HeaderLen);
-        var ct = span.Slice(HeaderLen, (int)payloadLen);
-        var tag = span.Slice(HeaderLen + (int)payloadLen, TagLen);
+        var ct = span.Slice(HeaderLen, payloadLen);
+        var tag = span.Slice(HeaderLen + payloadLen, TagLen);
 
-        var plaintext = new byte[(int)payloadLen];
+        var plaintext = new byte[payloadLen];
         try
         {
             GetAes().Decrypt(nonce, ct, tag, plaintext, aad);
