@@ -80,10 +80,10 @@ public sealed class IdentityBackupStoreHandler : IOpHandler
             if (response.Payload.Length < 1)
                 throw new InvalidOperationException("Empty IDENTITY_STORE_RESP");
 
-            byte rep = response.Payload[0];
-            bool ok = rep == 0;
-            Logger.Log($"IDENTITY_BACKUP_STORE: status=0x{rep:X2} ({(ok ? "OK" : "FAIL")})");
-            return new { ok, status = rep };
+            byte status = response.Payload[0];
+            bool ok = status == 0;
+            Logger.Log($"IDENTITY_BACKUP_STORE: status=0x{status:X2} ({(ok ? "OK" : "FAIL")})");
+            return new { ok, status };
         }
         finally
         {

@@ -158,16 +158,16 @@ public sealed class TotpListHandler : IOpHandler
             int off = 2;
             for (int i = 0; i < count && off < resp.Payload.Length; i++)
             {
-                int ll = resp.Payload[off++];
-                if (off + ll > resp.Payload.Length) break;
-                string lb = Encoding.UTF8.GetString(resp.Payload, off, ll); off += ll;
+                int labelLen = resp.Payload[off++];
+                if (off + labelLen > resp.Payload.Length) break;
+                string label = Encoding.UTF8.GetString(resp.Payload, off, labelLen); off += labelLen;
                 if (off >= resp.Payload.Length) break;
-                int dl = resp.Payload[off++];
-                if (off + dl > resp.Payload.Length) break;
+                int domainLen = resp.Payload[off++];
+                if (off + domainLen > resp.Payload.Length) break;
                 // A zero length means the entry has no domain binding.
-                string db = dl > 0 ? Encoding.UTF8.GetString(resp.Payload, off, dl) : "";
-                off += dl;
-                entries.Add(new { label = lb, domain = db });
+                string domain = domainLen > 0 ? Encoding.UTF8.GetString(resp.Payload, off, domainLen) : "";
+                off += domainLen;
+                entries.Add(new { label, domain });
             }
         }
         return new { status, ok = status == "OK", entries };

@@ -97,18 +97,18 @@ public sealed class IdentityStore
         var pem = ecdh.ExportPkcs8PrivateKeyPem();
 
         var ps = ecdh.ExportParameters(includePrivateParameters: false);
-        var pubHex = new byte[64];
+        var pub64 = new byte[64];
         if (ps.Q.X == null || ps.Q.Y == null || ps.Q.X.Length != 32 || ps.Q.Y.Length != 32)
             throw new InvalidOperationException("P-256 export gave unexpected key sizes");
-        Buffer.BlockCopy(ps.Q.X, 0, pubHex, 0, 32);
-        Buffer.BlockCopy(ps.Q.Y, 0, pubHex, 32, 32);
+        Buffer.BlockCopy(ps.Q.X, 0, pub64, 0, 32);
+        Buffer.BlockCopy(ps.Q.Y, 0, pub64, 32, 32);
 
         var id = new ClientIdentity
         {
             FormatVersion = 1,
             CreatedAtUtc  = DateTime.UtcNow.ToString("o"),
             PrivateKeyPem = pem,
-            PublicKeyHex  = Convert.ToHexString(pubHex),
+            PublicKeyHex  = Convert.ToHexString(pub64),
         };
         Save(id);
         return id;
