@@ -179,7 +179,7 @@ public static class Program
         {
             try
             {
-                object result = await unlockHandler.HandleAsync(BuildArgs(new { port, pin }));
+                object? result = await unlockHandler.HandleAsync(BuildArgs(new { port, pin }));
                 // The handler returns a plain object, so it is serialized and reparsed to read
                 // fields. GetProperty throws if status or attempts_remaining is absent, and that
                 // attempt lands in the exception branch.

@@ -32,7 +32,7 @@ public sealed class ChangePinHandler : IOpHandler
         _     => $"ERROR({status:X2})",
     };
 
-    public async Task<object> HandleAsync(JsonElement? args)
+    public async Task<object?> HandleAsync(JsonElement? args)
     {
         if (args is null) throw new ArgumentException("Missing args");
 

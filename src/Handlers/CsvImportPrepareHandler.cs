@@ -15,7 +15,7 @@ namespace SolraNo.NativeHost.Handlers;
 /// </summary>
 public sealed class CsvImportPrepareHandler : IOpHandler
 {
-    public Task<object> HandleAsync(JsonElement? args)
+    public Task<object?> HandleAsync(JsonElement? args)
     {
         if (args is null)
             throw new ArgumentException("Missing args");
@@ -74,7 +74,7 @@ public sealed class CsvImportPrepareHandler : IOpHandler
         Logger.Log($"CSV parsed: format={result.Format} " +
             $"entries={result.Entries.Count} skipped={result.Skipped.Count}");
 
-        return Task.FromResult<object>(new
+        return Task.FromResult<object?>(new
         {
             format      = result.Format,
             total_rows  = result.TotalDataRows,

@@ -27,7 +27,7 @@ public sealed class CsvImportStoreHandler : IOpHandler
 
     private sealed record EntryRecord(string Domain, string Username, string Password, string? Invalid);
 
-    public async Task<object> HandleAsync(JsonElement? args)
+    public async Task<object?> HandleAsync(JsonElement? args)
     {
         if (args is null)
             throw new ArgumentException("Missing args");
