@@ -543,8 +543,7 @@ public static class Program
         try
         {
             // Unlike the vault modes, this mode neither unlocks nor closes the pooled session.
-            var handler = new GetDeviceInfoHandler();
-            var result = await handler.HandleAsync(BuildArgs(new { port }));
+            var result = await new GetDeviceInfoHandler().HandleAsync(BuildArgs(new { port }));
             Console.WriteLine(JsonSerializer.Serialize(result, new JsonSerializerOptions { WriteIndented = true }));
             return 0;
         }

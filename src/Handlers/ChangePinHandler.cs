@@ -38,7 +38,7 @@ public sealed class ChangePinHandler : IOpHandler
 
         var portName = args.Value.GetProperty("port").GetString()
                        ?? throw new ArgumentException("Missing 'port'");
-        Util.InputValidation.ValidatePortName(portName);
+        InputValidation.ValidatePortName(portName);
 
         bool useE2e = args.Value.TryGetProperty("e2e", out var e2eProp)
                       && e2eProp.ValueKind == JsonValueKind.True
@@ -136,7 +136,7 @@ public sealed class ChangePinHandler : IOpHandler
                 Logger.Log($"CHANGE_PIN → {message}");
             }
 
-            return new { message, @ok = success };
+            return new { message, ok = success };
         }
         finally
         {

@@ -34,7 +34,7 @@ public sealed class CsvImportStoreHandler : IOpHandler
 
         var portName = args.Value.GetProperty("port").GetString()
                        ?? throw new ArgumentException("Missing 'port'");
-        Util.InputValidation.ValidatePortName(portName);
+        InputValidation.ValidatePortName(portName);
 
         if (!args.Value.TryGetProperty("entries", out var entriesProp) ||
             entriesProp.ValueKind != JsonValueKind.Array)

@@ -49,7 +49,7 @@ public sealed class ProvisionHandler : IOpHandler
                 await transport.SendFrameAsync(reqFrame);
 
                 var raw = await transport.ReceiveFrameAsync(TimeSpan.FromSeconds(30));
-                if (raw is null) throw new System.TimeoutException("No PROVISION_RESP within 30s");
+                if (raw is null) throw new TimeoutException("No PROVISION_RESP within 30s");
 
                 var (msgType, payloadR) = RawFrame.Parse(raw);
                 if (msgType != MsgResp) throw new InvalidOperationException($"Unexpected response 0x{msgType:X2}");

@@ -82,7 +82,7 @@ public sealed class UnlockHandler : IOpHandler
         // Cooldown is optional — newer stick fw includes it. Gracefully handle older fw.
         int cooldownSec = 0;
         if (resp.Payload.Length >= 4)
-            cooldownSec = ((int)resp.Payload[2] << 8) | resp.Payload[3];
+            cooldownSec = (resp.Payload[2] << 8) | resp.Payload[3];
 
         string statusStr = status switch
         {
