@@ -7,7 +7,6 @@
  * the same JsonElement shape as a browser request. Most of them unlock before any vault call and
  * close the pooled stick session in a finally block, so the next run starts fresh.
  */
-using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;

@@ -1,4 +1,3 @@
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using SolraNo.NativeHost.Identity;
 using SolraNo.NativeHost.Stick;

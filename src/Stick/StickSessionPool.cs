@@ -1,7 +1,5 @@
-using System.IO.Ports;
 using SolraNo.NativeHost.Identity;
 using SolraNo.NativeHost.Session;
-using SolraNo.NativeHost.Stick;
 using SolraNo.NativeHost.Util;
 
 namespace SolraNo.NativeHost.Stick;
