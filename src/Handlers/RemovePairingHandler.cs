@@ -5,11 +5,11 @@ using SolraNo.NativeHost.Util;
 namespace SolraNo.NativeHost.Handlers;
 
 /// <summary>
-/// Remove a paired-device record identified by pairing_id (UUID string).
+/// Remove a paired-device record identified by pairing_id (32 hex characters).
 ///
-/// Request:  { "type": "remove_pairing", "args": { "pairing_id": "<uuid>" } }
-/// Response: { "type":"result","status":"ok","payload":{"removed":true,"remaining":N} }
-///           { "type":"error", "message":"..." }        (pairing_id missing)
+/// Request:  { "op": "remove_pairing", "args": { "pairing_id": "<hex>" } }
+/// Response: { "status":"ok","data":{"removed":true,"remaining":N} }
+///           { "status":"error", "error":"..." }        (pairing_id missing)
 ///
 /// "removed": false is returned with status ok if the pairing_id was not found.
 /// </summary>
