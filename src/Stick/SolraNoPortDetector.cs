@@ -41,7 +41,7 @@ public static partial class SolraNoPortDetector
     public sealed record PortRec(string Name, string Desc, bool IsSolraNo, bool HwMatch, int Mi);
 
     /// <summary>
-    /// Auto-detect, in order: known VID:PID on interface MI_02 → an GALDETRO-Vault
+    /// Auto-detect, in order: known VID:PID on interface MI_02 → a GALDETRO-Vault
     /// port whose description mentions "Protocol" → known VID:PID on any
     /// interface other than MI_00 → any GALDETRO-Vault port.
     /// <paramref name="recs"/> lets <see cref="ResolvePort"/> reuse ONE
